@@ -9,7 +9,6 @@ using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
-using DataIO.LumenX.Utilities;
 using ViperExceptions;
 using AlgoFoundation;
 

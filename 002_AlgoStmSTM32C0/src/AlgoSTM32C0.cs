@@ -6,10 +6,10 @@ using System.Linq;
 
 using AlgoSwd;
 
-using AlbeRo.Logger;
+using DataIO.Logger;
 
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 
 using ViperExceptions;
 
@@ -242,7 +242,7 @@ namespace AlgoStmSTM32C0
         /// Number of Pages in the EEPROM
         /// </summary>
         [Configurable("EEPROM Number of Pages",
-                        AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.DeviceManufacturingReadOnly,
+                        DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.DeviceManufacturingReadOnly,
                         "Number of EEPROM Pages that can be programmed.")]
         public uint EEpromPageCount { get; set; }
 

@@ -5,9 +5,9 @@ using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
 
-using AlbeRo.Logger;
+using DataIO.Logger;
 
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoSwd;
 using AlgoSwdDesignStmSTM32C0;
@@ -196,7 +196,7 @@ namespace AlgoStmSTM32C0
         // Private Members
         private AlgoPhy.VhdlMB3_V03Api _api;
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 
     }

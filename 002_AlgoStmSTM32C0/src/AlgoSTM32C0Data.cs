@@ -11,7 +11,7 @@ using AlgoPhy;
 
 using AlgoSwd;
 
-using AlbeRo.Logger;
+using DataIO.Logger;
 
 using ViperExceptions;
 
@@ -20,7 +20,7 @@ namespace AlgoStmSTM32C0
     public class AlgoSTM32C0Data
     {
         #region - - - Attributes  - - - - - - - - - - - - - - - - - - - -
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public AlgoSTM32C0 Ref;
         VhdlMB3_V03Api _api;

@@ -2,15 +2,13 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverBase;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase;
 
 using AlgoPhy;
 using AlgoSwd;
 using AlgoFoundation;
-using AlgoBase.Design.STM32C0;
 using ViperExceptions;
 
 namespace AlgoStmSTM32C0
@@ -18,7 +16,7 @@ namespace AlgoStmSTM32C0
     [Serializable]
     public class AlgoSTM32C0Erase : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private bool _enabled = true;
         private readonly VhdlMB3_V03Api _api;

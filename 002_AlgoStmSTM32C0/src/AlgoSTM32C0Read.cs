@@ -3,8 +3,8 @@ using System.Collections.ObjectModel;
 using AlgoFoundation;
 using AlgoPhy;
 using AlgoSwd;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoStmSTM32C0
@@ -16,7 +16,7 @@ namespace AlgoStmSTM32C0
     [Serializable]
     public class AlgoSTM32C0Read : IProduceDataV3
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private AlgoPhy.VhdlMB3_V03Api _api;
         private SwdSTM32C0Parameters _params;
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoSwd;
 
@@ -16,7 +16,7 @@ namespace AlgoStmSTM32C0
     [Serializable]
     public class AlgoSTM32C0Verify : IConsumeDataV3
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private SwdSTM32C0Parameters _params;
         private long _pageSize;
         private uint _startOffset;

@@ -4,8 +4,8 @@ using System.Diagnostics;
 using AlgoFoundation;
 using AlgoPhy;
 using AlgoSwd;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoStmSTM32C0
@@ -18,7 +18,7 @@ namespace AlgoStmSTM32C0
     public class AlgoSTM32C0Write : IConsumeDataV3
     {
         private readonly Stopwatch _timer;
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private SwdSTM32C0Parameters _params;
         private AlgoPhy.VhdlMB3_V03Api _api;
         private uint _startOffset;

@@ -11,7 +11,6 @@ using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverBase.Driver;
 using Newtonsoft.Json;
 using AlgoBase;
-using AlgoPhy.FpgaDesign;
 using ViperExceptions;
 
 namespace AlgoStmSTM32C0
