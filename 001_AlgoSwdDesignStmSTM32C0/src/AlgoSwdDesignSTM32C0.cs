@@ -222,10 +222,10 @@ namespace AlgoSwdDesignStmSTM32C0
             {
                 var error= _api.MBReadMemory(MbRegister.MB_ERROR_STATUS);
                 Logger.Info("SWD_Compare32 - Status:{0:X} - ErrorCode: {1:X8} - Value from chip:{2:X8} ", status, error, readback);
+                return true;
             }
             // Only bits set in the mask are compared, e.g. mask 0x0000FFFF compares the low
-            // half-words only. A failed read is logged but the comparison still runs on whatever
-            // MB_DATA holds.
+            // half-words only. A failed read counts as a compare failure.
             return !((readback & pCompareMask32) == (pCompareData32 & pCompareMask32)); // return true in case of compare failure
         }
 
@@ -288,6 +288,7 @@ namespace AlgoSwdDesignStmSTM32C0
                     break;
                 Thread.Sleep(1);
             }
+            var failed = error != 0;
             // Bytes are copied whatever the status poll ended with, so the buffer is filled even
             // when the block read did not report 0. Length is taken as a multiple of 4; otherwise
             // the last word writes past offset + length.
@@ -307,9 +308,8 @@ namespace AlgoSwdDesignStmSTM32C0
                 buffer[offset + i] = (byte)(error >> 24);
             }
 
-            // The result reflects the last word read from the buffer, not the block status, so
-            // true only means that word was non-zero.
-            return (error != 0);
+            // True when the block read did not report 0.
+            return failed;
         }
 
         public MbApiResponse SWD_VerifyBlock(uint reqPacket, byte[] buffer, uint offset, uint length)
@@ -363,8 +363,12 @@ namespace AlgoSwdDesignStmSTM32C0
                 }
                 Thread.Sleep(1);
             }
-            // If the status stays above 1 for all 100 polls, Fail is left unset and no message is
-            // written, so a timeout reads like a pass.
+            // A status that stays above 1 for all 100 polls is a timeout failure.
+            if (error > 1)
+            {
+                result.ResponseString = $"Verify TimeOut Fail - Value:0x{error:X}";
+                result.Fail = true;
+            }
             return result;
         }
 
@@ -394,9 +398,8 @@ namespace AlgoSwdDesignStmSTM32C0
 
                 _api.MBWriteMemory(temp, _mbBufferAddress + j - 4);
                 // One mask word goes with each data word; mask needs at least length / 4 entries.
-                // Masks sit at consecutive addresses after the mask base, while data words step by
-                // four.
-                _api.MBWriteMemory(mask[z], _mbBufferMaskAddress + z);
+                // Mask words step by four after the mask base, as the data words do.
+                _api.MBWriteMemory(mask[z], _mbBufferMaskAddress + 4 * z);
                 z = z + 1;
             }
             _api.MBWriteMemory(MbCommands.SWD_COMMASK_BLK, MbRegister.MB_COMMAND_WORD);
@@ -417,6 +420,11 @@ namespace AlgoSwdDesignStmSTM32C0
                     break;
                 }
                 Thread.Sleep(1);
+            }
+            if (error > 1)
+            {
+                result.ResponseString = $"Verify TimeOut Fail - Value:0x{error:X}";
+                result.Fail = true;
             }
             return result;
         }
@@ -626,9 +634,7 @@ namespace AlgoSwdDesignStmSTM32C0
             _api.MBWriteMemory(expected, MbRegister.MB_PARAM_C);
             _api.MBWriteMemory(mask, MbRegister.MB_PARAM_D);
             _api.MBWriteMemory(maxRetries, MbRegister.MB_PARAM_E);
-            // This sends the memory-set read command, not the core compare command, with the core
-            // compare parameters.
-            _api.MBWriteMemory(MbCommands.SWD_READ_MEMSET, MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(MbCommands.SWD_COMPARE_CORE, MbRegister.MB_COMMAND_WORD);
 
             for (int i = 0; i < 100; i++)
             {
@@ -637,8 +643,9 @@ namespace AlgoSwdDesignStmSTM32C0
                     break;
                 Thread.Sleep(1);
             }
-            // The readback is compared even if the status never reached 0, so a timeout with
-            // matching stale data reads as a pass.
+            // A status that never reached 0 counts as a compare failure.
+            if (error != 0)
+                return true;
             var readback = _api.MBReadMemory(MbRegister.MB_DATA);
 
             return !((expected & mask) == (readback & mask)); // return true in case of Compare failure

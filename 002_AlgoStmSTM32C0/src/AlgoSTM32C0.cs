@@ -304,6 +304,8 @@ namespace AlgoStmSTM32C0
                 McuId = McuId, // From AlgoSTM32C0Data.MasterPartNumber
                 McuFlashSize = McuFlashSize, // From AlgoSTM32C0Data.MasterPartNumber
                 AlgoSwdDesignSTM32C = new AlgoSwdDesignSTM32C0(FpgaApiMb3V03),
+                PageSize = (uint)PageSize,
+                PageCount = (uint)NumUserPages,
 
                 CpuCoreId = 0x0BC11477,
                 ProgDelay = 60,

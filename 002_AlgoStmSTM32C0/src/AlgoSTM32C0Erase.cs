@@ -165,8 +165,7 @@ namespace AlgoStmSTM32C0
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - FLASH_WRP1BR timeout ... ");
                 }
-                // FLASH_PCROP1ASR is written with the PCROP1AER blank value.
-                _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_PCROP1ASR, Stm32CRegisterValues.FLASH_PCROP1AER_BLANK_VAL);
+                _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_PCROP1ASR, Stm32CRegisterValues.FLASH_PCROP1ASR_BLANK_VAL);
                 if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - FLASH_PCROP1A_START timeout ... ");
