@@ -1,4 +1,6 @@
 using AlgoPhy;
+using AlgoSwd;
+using AlgoSwdDesignStmSTM32C0;
 
 namespace AlgoStmSTM32C0.Tests
 {
@@ -34,6 +36,18 @@ namespace AlgoStmSTM32C0.Tests
             var driver = new T { FpgaApi = api };
             driver.Init();
             return driver;
+        }
+
+        /// <summary>
+        /// Points the AP at address with auto-increment and primes the posted DRW read, as the
+        /// driver does before a block read.
+        /// </summary>
+        public static void StartBlock(AlgoSwdDesignSTM32C0 swd, uint address)
+        {
+            swd.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, 0x03000040 | SwdRegisterBits.SWD_AP_CSW_32BIT | SwdRegisterBits.SWD_AP_CSW_ADDRINC);
+            swd.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, address);
+            uint primed = 0;
+            swd.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref primed);
         }
     }
 }

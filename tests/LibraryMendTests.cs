@@ -22,14 +22,6 @@ namespace AlgoStmSTM32C0.Tests
             return driver.STM32C0Parameters.AlgoSwdDesignSTM32C;
         }
 
-        private static void StartBlock(AlgoSwdDesignSTM32C0 swd, uint address)
-        {
-            swd.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, 0x03000040 | SwdRegisterBits.SWD_AP_CSW_32BIT | SwdRegisterBits.SWD_AP_CSW_ADDRINC);
-            swd.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, address);
-            uint primed = 0;
-            swd.SWD_Read32(Drw, ref primed);
-        }
-
         [Fact]
         public void CompareCoreComparesTheCoreRegister()
         {
@@ -64,7 +56,7 @@ namespace AlgoStmSTM32C0.Tests
             var swd = Started(api);
             var buffer = new byte[8];
 
-            StartBlock(swd, 0x08000000);
+            Chip.StartBlock(swd, 0x08000000);
             Assert.False(swd.SWD_ReadBlock(Drw, buffer, 0, 8));
             Assert.Equal(new byte[] { 1, 2, 3, 4, 0xFF, 0xFF, 0xFF, 0xFF }, buffer);
         }
@@ -79,11 +71,11 @@ namespace AlgoStmSTM32C0.Tests
             var masks = new uint[] { 0x0000FFFF, 0xFFFF0000 };
 
             var outside = new byte[] { 0x44, 0x33, 0x00, 0x11, 0x00, 0x00, 0x66, 0x55 };
-            StartBlock(swd, 0x08000000);
+            Chip.StartBlock(swd, 0x08000000);
             Assert.False(swd.SWD_VerifyBlockMask(Drw, outside, masks, 0, 8).Fail);
 
             var inside = new byte[] { 0x44, 0x33, 0x22, 0x11, 0x88, 0x77, 0x66, 0x00 };
-            StartBlock(swd, 0x08000000);
+            Chip.StartBlock(swd, 0x08000000);
             var result = swd.SWD_VerifyBlockMask(Drw, inside, masks, 0, 8);
             Assert.True(result.Fail);
             Assert.Equal("Verify Fail - Expected:0x00667788, Actual:0x55667788, Address:0x08000004, Mask:0xFFFF0000", result.ResponseString);

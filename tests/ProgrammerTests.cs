@@ -30,18 +30,6 @@ namespace AlgoStmSTM32C0.Tests
             Assert.False(_driver.AlgoSTM32C0Data.EnterDebugMode());
         }
 
-        /// <summary>
-        /// Points the AP at address with auto-increment and primes the posted DRW read, as the
-        /// driver does before a block read.
-        /// </summary>
-        private void StartBlock(uint address)
-        {
-            Swd.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, 0x03000040 | SwdRegisterBits.SWD_AP_CSW_32BIT | SwdRegisterBits.SWD_AP_CSW_ADDRINC);
-            Swd.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, address);
-            uint primed = 0;
-            Swd.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref primed);
-        }
-
         [Fact]
         public void StartUpConnectsAndHaltsTheChip()
         {
@@ -105,11 +93,11 @@ namespace AlgoStmSTM32C0.Tests
             var image = new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0x78, 0x56, 0x34, 0x12 };
             Connect();
 
-            StartBlock(0x08000000);
+            Chip.StartBlock(Swd, 0x08000000);
             Assert.False(Swd.SWD_VerifyBlock(SwdCommand.SWD_AP_DRW_RD, image, 0, 8).Fail);
 
             image[5] = 0x00;
-            StartBlock(0x08000000);
+            Chip.StartBlock(Swd, 0x08000000);
             var result = Swd.SWD_VerifyBlock(SwdCommand.SWD_AP_DRW_RD, image, 0, 8);
             Assert.True(result.Fail);
             Assert.Equal("Verify Fail - Expected:0x12340078, Actual:0x12345678, Address:0x08000004", result.ResponseString);
