@@ -5,6 +5,7 @@ using AlgoFoundation;
 using AlgoPhy;
 using AlgoSwd;
 using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using Xunit;
 
@@ -50,6 +51,42 @@ namespace AlgoStmSTM32C0.Tests
             return image;
         }
 
+        /// <summary>
+        /// Runs a flash operation as a host that slices finer would: after the ID check, one range
+        /// over the data, one page a slice.
+        /// </summary>
+        private static void PageByPage(AlgoSTM32C0 driver, string name, byte[] data)
+        {
+            var region = driver.MemoryRegions[0];
+            var operation = region.Operations.Concat(region.BlankCheckOperation).OfType<IConsumeDataV3>().Single(o => o.Name == name);
+            driver.PowerUp.Run();
+            driver.PreRegionOperations[0].Run();
+            operation.BeginRange(region, 0);
+            for (long page = 0; page * region.SliceSizeBytes < data.Length; page++)
+            {
+                var slice = new Page(data.Skip((int)(page * region.SliceSizeBytes)).Take((int)region.SliceSizeBytes).ToArray(), page);
+                ((VhdlMB3_V03Api)driver.FpgaApi).StartWriteDmaTransfer(slice.Data, slice.Data.Length);
+                operation.BeginWrite(slice);
+                operation.EndWrite(slice);
+            }
+            operation.EndRange(new int[0]);
+            driver.PowerDown.Run();
+        }
+
+        private class Page : IMultiSlice
+        {
+            public Page(byte[] data, long offset)
+            {
+                Data = data;
+                SliceOffset = offset;
+            }
+
+            public byte[] Data { get; }
+            public long Length => Data.Length;
+            public long NumberOfSlices => 1;
+            public long SliceOffset { get; }
+        }
+
         private static ErrorCodes Fails(Action job)
         {
             return Assert.Throws<ViperException>(job).ErrorCode;
@@ -69,6 +106,11 @@ namespace AlgoStmSTM32C0.Tests
             for (int i = 0; i < Chip.OptionOffsets.Length; i++)
                 Assert.Equal(Chip.BlankOptions[i], api.ReadTargetWord(0x1FFF7800 + Chip.OptionOffsets[i]));
             Assert.Equal("{\"Key\":1,\"Value\":{\"Value\":\"11 22 33 44 55 66 77 88 99 AA BB CC\"}}", driver.CollectDeviceInfo());
+
+            var paged = Chip.Loaded<AlgoSTM32C0x1>(Chip.InSocket());
+            var pages = Enumerable.Range(0, 4096).Select(i => (byte)(i / 16)).ToArray();
+            PageByPage(paged, "Program", pages);
+            Assert.Equal(Padded(pages, 65536), Read(paged, 0));
         }
 
         [Fact]
@@ -84,6 +126,13 @@ namespace AlgoStmSTM32C0.Tests
             var e = Assert.Throws<ViperException>(() => Run(driver, driver.ConstructOperationQueue(ExecutionFlowType.ExecutionOnly, new[] { 0 }), 0, image));
             Assert.Equal(ErrorCodes.SWDECUVERIFYFAIL, e.ErrorCode);
             Assert.Equal("DMA Operation Fail - Expected:0x05030201, Actual:0x04030201, Address:0x08000400, Mask:0xFFFFFFFF", e.Message);
+
+            api.WriteTargetWord(0x08000804, 0x04030201);
+            var paged = Padded(new byte[0], 0x808);
+            BitConverter.GetBytes(0x04030201).CopyTo(paged, 0x400);
+            BitConverter.GetBytes(0x05030201).CopyTo(paged, 0x804);
+            e = Assert.Throws<ViperException>(() => PageByPage(driver, "Verify", paged));
+            Assert.Equal("DMA Operation Fail - Expected:0x05030201, Actual:0x04030201, Address:0x08000804, Mask:0xFFFFFFFF", e.Message);
         }
 
         [Fact]
@@ -105,6 +154,7 @@ namespace AlgoStmSTM32C0.Tests
             api.WriteTargetWord(0x0800F000, 0);
             driver.JobBceProcessEnum = JobBceProcessEraseBlankCheck.onlyCheckBlankess;
             Assert.Equal(ErrorCodes.ErrorExecutingBlankCheck, Fails(() => Run(driver, queue)));
+            Assert.Equal(ErrorCodes.ErrorExecutingBlankCheck, Fails(() => PageByPage(driver, "BlankCheck", Padded(new byte[0], 65536))));
         }
 
         [Fact]

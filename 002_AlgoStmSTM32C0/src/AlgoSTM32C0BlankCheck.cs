@@ -32,7 +32,8 @@ namespace AlgoStmSTM32C0
         private Boolean enabled = true;
         private Int64 _pageSize;
         /// <summary>
-        /// Byte offset from the region start, set in BeginRange from the slice index.
+        /// Byte offset from the region start, set in BeginRange from the slice index and moved
+        /// past each slice in EndWrite.
         /// </summary>
         private UInt32 _startOffset;  // While we are hardcoding to Bank 1, up to AlgoSTM32C0FlashRegister to support region swapping.
 
@@ -143,6 +144,8 @@ namespace AlgoStmSTM32C0
                 // one page-sized verify.
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(IwdgKeyRegister, IwdgReloadKey);
             }
+            /// The next slice follows this one.
+            _startOffset += (UInt32)slice.Length;
         }
 
         public void BeginRange(IMemoryRegion region, Int64 startSliceIndex)

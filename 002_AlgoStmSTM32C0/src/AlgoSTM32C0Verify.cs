@@ -69,6 +69,8 @@ namespace AlgoStmSTM32C0
             {
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(0x40003000u, 0xAAAAu);
             }
+            // The next slice follows this one.
+            _startOffset += (uint)slice.Length;
         }
 
         public void BeginRange(IMemoryRegion region, long startSliceIndex)

@@ -68,8 +68,8 @@ namespace AlgoStmSTM32C0
             Logger.Info("   DUT{0}  BeginWrite: NumberOfSlices={1} Length={2}, SliceOffset={3}", _params.DutId, slice.NumberOfSlices, slice.Length, slice.SliceOffset);
             Logger.Info("   DUT{0}  BeginWrite: Call MB; _StartOffset={1:X} Length={2:X}, Delay={3}", _params.DutId, _startOffset, slice.Length, _params.ProgDelay);
 
-            // Only starts the transfer; EndWrite waits for it and reports its result. _startOffset
-            // is never advanced between slices.
+            // Only starts the transfer; EndWrite waits for it, reports its result and moves
+            // _startOffset past the slice.
             var response = _params.AlgoSwdDesignSTM32C.SWD_StartWriteBlockDma(_startOffset, (uint)slice.Length, _unitSize);
 
             if (response.Fail)
@@ -97,6 +97,7 @@ namespace AlgoStmSTM32C0
             {
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(0x40003000u, 0xAAAAu);
             }
+            _startOffset += (uint)slice.Length;
         }
 
         public void BeginRange(IMemoryRegion region, long startSliceIndex)
