@@ -65,6 +65,10 @@ namespace AlgoStmSTM32C0.Tests
 
             for (int k = 0; k < 30; k++)
                 Assert.Equal(0xA0000000 + (uint)k, _driver.AlgoSTM32C0Data.GetWordFromBuffer(buffer, 4 * k));
+
+            var small = new byte[0x40];
+            var e = Assert.Throws<ViperException>(() => _driver.AlgoSTM32C0Data.ReadFlashRegisters("", ref small));
+            Assert.Equal(ErrorCodes.FUNCTION_EXECUTION_ERROR, e.ErrorCode);
         }
 
         [Fact]

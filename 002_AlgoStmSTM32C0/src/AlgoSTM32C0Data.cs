@@ -471,10 +471,10 @@ namespace AlgoStmSTM32C0
             uint value = 0;
 
             // check if buffer is of correct size
-            // 0x08 for read out -- 0x40 for data
-            if (buffer.Length < 0x40)
+            // 0x78 for the block read below
+            if (buffer.Length < 0x78)
             {
-                throw new ViperException(ErrorCodes.FUNCTION_EXECUTION_ERROR, " Flash Register Buffer needs to be 0x40 or larger. ");
+                throw new ViperException(ErrorCodes.FUNCTION_EXECUTION_ERROR, " Flash Register Buffer needs to be 0x78 or larger. ");
             }
 
             // We have no format difference in a 32 or 8 bit access since always the whole registers are accessed
@@ -490,9 +490,7 @@ namespace AlgoStmSTM32C0
             // used, the data comes from the following block read on DRW.
             _params.AlgoSwdDesignSTM32C.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref value);
             Logger.Info("   DUT{0}  ****   SWD Read - Block: Address: 0x{1:X8} - BlockLength: 0x{2:X4} **** - Read @ 0x{1:X} ", _params.DutId, _params.OptionBytesStartAddress, 0x78);
-            // The block read length 0x78 is larger than the 0x40 minimum checked above, so a
-            // buffer between 0x40 and 0x77 bytes passes the size check; the read length and the
-            // check are independent values.
+            // The block read length 0x78 is the minimum buffer size checked above.
             _params.AlgoSwdDesignSTM32C.SWD_ReadBlock(SwdCommand.SWD_AP_DRW_RD, buffer, 0, 0x78);
 
             // reset AP CSW value
