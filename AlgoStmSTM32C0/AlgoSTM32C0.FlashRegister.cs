@@ -122,8 +122,8 @@ namespace AlgoStmSTM32C0
                 Logger.Info($"   DUT{_params.DutId} - PROGRAM - Flash Register - EndWrite: OPT_ByteOffset3:0x{slice.Data[3]:X2}, isTzEnabled:{tzEnabled} -");
                 // Scratch buffer for the register dump. It is 128 bytes, so it covers offsets up
                 // to 0x70 plus 4.
-                byte[] v = new byte[128];
-                _swdData.ReadFlashRegisters("Flash Register before setup ",  ref v, true);
+                byte[] flashRegisters = new byte[128];
+                _swdData.ReadFlashRegisters("Flash Register before setup ",  ref flashRegisters, true);
                 // Both locks are released before any option register write, so these calls must
                 // stay ahead of the writes.
                 _swdData.UnlockPeLock();
@@ -152,7 +152,7 @@ namespace AlgoStmSTM32C0
                 // order matters because the dump that follows should show the new values.
                 _swdData.WriteOptionRegisterWords();
                 _swdData.OptionByteLoading();
-                _swdData.ReadFlashRegisters("Flash Register After Option bytes writing new values ", ref v, true);
+                _swdData.ReadFlashRegisters("Flash Register After Option bytes writing new values ", ref flashRegisters, true);
                 
             }
 
@@ -258,8 +258,8 @@ namespace AlgoStmSTM32C0
 
                 // Logs a dump of the registers after the check. The buffer contents are not used
                 // afterwards.
-                byte[] heKey = new byte[128];
-                _swdData.ReadFlashRegisters("Flash Register After writing new values ", ref heKey, false);
+                byte[] flashRegisters = new byte[128];
+                _swdData.ReadFlashRegisters("Flash Register After writing new values ", ref flashRegisters, false);
 
             }
             
@@ -343,7 +343,7 @@ namespace AlgoStmSTM32C0
 
             public void Read(IMultiSlice dataSlice)
             {
-                uint cSWReadData = 0;
+                uint value = 0;
                 
                 // Enables address auto-increment for the block read, and the last statement in
                 // Read turns it back off. Every read ends with the CSW left in plain 32-bit mode.
@@ -351,12 +351,11 @@ namespace AlgoStmSTM32C0
                 _params.AlgoSwdDesignSTM32C.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, _params.OptionBytesStartAddress);
                 // A single DRW read is done before the block read. It must stay ahead of
                 // SWD_ReadBlock.
-                _params.AlgoSwdDesignSTM32C.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref cSWReadData, false);
-                // Length is passed as the word count, so it depends on how SWD_ReadBlock
-                // interprets it.
-                uint numWords = (uint)dataSlice.Length;
-                Logger.Info($"   DUT{_params.DutId}  ****   SWD Read - Block: Address: 0x{_params.OptionBytesStartAddress:X8} - BlockLength: 0x{numWords:X4} **** - Read @ 0x{_params.OptionBytesStartAddress:X} ");
-                _params.AlgoSwdDesignSTM32C.SWD_ReadBlock(SwdCommand.SWD_AP_DRW_RD, dataSlice.Data, 0, numWords);
+                _params.AlgoSwdDesignSTM32C.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref value, false);
+                // SWD_ReadBlock takes the length in bytes.
+                uint length = (uint)dataSlice.Length;
+                Logger.Info($"   DUT{_params.DutId}  ****   SWD Read - Block: Address: 0x{_params.OptionBytesStartAddress:X8} - BlockLength: 0x{length:X4} **** - Read @ 0x{_params.OptionBytesStartAddress:X} ");
+                _params.AlgoSwdDesignSTM32C.SWD_ReadBlock(SwdCommand.SWD_AP_DRW_RD, dataSlice.Data, 0, length);
                 _params.AlgoSwdDesignSTM32C.SWD_Write32(SwdCommand.SWD_AP_CSW_WR,   _params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT);
             }
 

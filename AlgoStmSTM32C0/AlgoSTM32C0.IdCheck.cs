@@ -57,13 +57,13 @@ namespace AlgoStmSTM32C0
             // By default only the DEV_ID bits 0 to 11 are compared. With CheckRevId set, REV_ID in
             // bits 16 to 31 is compared as well. For example, McuRefId 0x1000 with McuId 0x443
             // gives 0x10000443.
-            uint MSK_MCUID = 0x0000FFF;
+            uint mcuIdMask = 0x0000FFF;
            uint mcuId = _params.McuId;
            string assertMsg = " MCUID: DEV_ID Error - Expected:";
 
             if (CheckRevId)
            {
-               MSK_MCUID = 0xFFFF0FFF;
+               mcuIdMask = 0xFFFF0FFF;
                mcuId += (uint) (McuRefId << 16);
                assertMsg = " MCUID: DEV_ID or REV_ID Error - Expected:";
            }
@@ -72,7 +72,7 @@ namespace AlgoStmSTM32C0
             
             // SWD_CompareMemSet returns true on a mismatch. The compare uses the 32-bit CSW set
             // just above.
-            if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(_params.McuIdAddress, mcuId, MSK_MCUID, 1))
+            if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(_params.McuIdAddress, mcuId, mcuIdMask, 1))
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.WrongDevice, $"{assertMsg} 0x{mcuId:X8}");
             }

@@ -421,7 +421,7 @@ namespace AlgoStmSTM32C0
 
             // JobProcessEnum selects write and verify, while JobBceProcessEnum (read below)
             // selects erase and blank check. The two settings are independent.
-            int selectedJobBceProcess = Convert.ToInt32(JobProcessEnum);
+            int selectedJobProcess = Convert.ToInt32(JobProcessEnum);
 
             if (type == ExecutionFlowType.Standard) // Standard Execution Flow
             {
@@ -432,13 +432,13 @@ namespace AlgoStmSTM32C0
 
                 // For example, with EraseWriteAndCheckBlanknessBeforeWrite, both the Erase block
                 // and the BlankCheck block are enqueued, in that order.
-                int selectedJobBceProcessSecond = Convert.ToInt32(JobBceProcessEnum);
+                int selectedJobBceProcess = Convert.ToInt32(JobBceProcessEnum);
 
 
                 // Add Erase operation if needed
-                if (selectedJobBceProcessSecond == (int)JobBceProcessEraseBlankCheck.EraseWriteAndCheckBlanknessBeforeWrite
-                        || selectedJobBceProcessSecond == (int)JobBceProcessEraseBlankCheck.checkBlankAfterErase
-                        || selectedJobBceProcessSecond == (int)JobBceProcessEraseBlankCheck.erase)
+                if (selectedJobBceProcess == (int)JobBceProcessEraseBlankCheck.EraseWriteAndCheckBlanknessBeforeWrite
+                        || selectedJobBceProcess == (int)JobBceProcessEraseBlankCheck.checkBlankAfterErase
+                        || selectedJobBceProcess == (int)JobBceProcessEraseBlankCheck.erase)
                 {
                     // The erase is enqueued before the blank check, so with checkBlankAfterErase
                     // the blank check tests the freshly erased flash.
@@ -448,9 +448,9 @@ namespace AlgoStmSTM32C0
 
 
                 // Add Blank Check Operation if needed
-                if (selectedJobBceProcessSecond == (int)JobBceProcessEraseBlankCheck.EraseWriteAndCheckBlanknessBeforeWrite ||
-                   selectedJobBceProcessSecond == (int)JobBceProcessEraseBlankCheck.onlyCheckBlankess ||
-                   selectedJobBceProcessSecond == (int)JobBceProcessEraseBlankCheck.checkBlankAfterErase)
+                if (selectedJobBceProcess == (int)JobBceProcessEraseBlankCheck.EraseWriteAndCheckBlanknessBeforeWrite ||
+                   selectedJobBceProcess == (int)JobBceProcessEraseBlankCheck.onlyCheckBlankess ||
+                   selectedJobBceProcess == (int)JobBceProcessEraseBlankCheck.checkBlankAfterErase)
                 {
                     // new int[1] holds a single 0, so the blank check targets only region index 0.
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[1]));
@@ -463,7 +463,7 @@ namespace AlgoStmSTM32C0
                 {
 
                     // Values outside the two cases add nothing for this region.
-                    switch (selectedJobBceProcess)
+                    switch (selectedJobProcess)
                     {
                         case (int)JobProcessEraseBlankCheck.EraseAndWriteData:
                             {
@@ -483,7 +483,7 @@ namespace AlgoStmSTM32C0
                 // Region index 1 gets the same write and verify choice as region 0.
                 if (null != enabledRegions && enabledRegions.Contains(1))
                 {
-                    switch (selectedJobBceProcess)
+                    switch (selectedJobProcess)
                     {
                         case (int)JobProcessEraseBlankCheck.EraseAndWriteData:
                             {

@@ -351,7 +351,7 @@ namespace AlgoStmSTM32C0
             }
         }
 
-        public void WriteFlashRegisterWord(byte[] buf, UInt32 offset, UInt32 add, string regName, uint defaultValue)
+        public void WriteFlashRegisterWord(byte[] buf, UInt32 offset, UInt32 address, string regName, uint defaultValue)
         {
             // Bytes are little-endian: buf bytes AA FE EF 3F at the offset give 0x3FEFFEAA. The
             // buffer needs at least offset + 4 bytes.
@@ -365,11 +365,11 @@ namespace AlgoStmSTM32C0
             // happens for unchanged registers.
             if (newValue != defaultValue)
             {
-                WriteFlashRegisterWord(newValue, offset, add, regName);
+                WriteFlashRegisterWord(newValue, offset, address, regName);
             }
         }
 
-        public void WriteFlashRegisterWord(byte[] buf, UInt32 offset, UInt32 add, string regName)
+        public void WriteFlashRegisterWord(byte[] buf, UInt32 offset, UInt32 address, string regName)
         {
             UInt32 newValue = (UInt32)(
                     (buf[offset + 0])
@@ -377,12 +377,12 @@ namespace AlgoStmSTM32C0
                     | (buf[offset + 2] << 16)
                     | (buf[offset + 3] << 24));
             
-            WriteFlashRegisterWord(newValue, offset, add, regName);
+            WriteFlashRegisterWord(newValue, offset, address, regName);
         }
 
-        public void WriteFlashRegisterWord(UInt32 newValue, UInt32 offset, UInt32 add, string regName)
+        public void WriteFlashRegisterWord(UInt32 newValue, UInt32 offset, UInt32 address, string regName)
         {
-            if (_params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(add, newValue))
+            if (_params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(address, newValue))
             {
                 throw new ViperException(ErrorCodes.CONFIGURE_ERROR, $" Write Error to {regName} - offset: 0x{offset:X8} value: {newValue:X8} ");
             }
@@ -397,7 +397,7 @@ namespace AlgoStmSTM32C0
             }
         }
 
-        public void VerifyFlashRegisterWord(byte[] buf, UInt32 offset, UInt32 add, UInt32 msk, string regName)
+        public void VerifyFlashRegisterWord(byte[] buf, UInt32 offset, UInt32 address, UInt32 msk, string regName)
         {
             UInt32 expValue = (UInt32)(
                     (buf[offset + 0])
@@ -408,7 +408,7 @@ namespace AlgoStmSTM32C0
             
             // Only the bits set in msk are compared, so reserved or read-only bits can differ from
             // the buffer without failing the check.
-            if(_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(add, expValue, msk))
+            if(_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(address, expValue, msk))
             {
                 Logger.Error(" Verify Option Register Error:  {0} - offset: 0x{1:X8} value: {2:X8}",
                     regName, offset, expValue);
@@ -542,28 +542,28 @@ namespace AlgoStmSTM32C0
         public void WriteBufferToLogFile(string startText, byte[] buffer)
         {
             // catenate to one string
-            StringBuilder fw4Text = new StringBuilder();
-            fw4Text.Append(startText);
+            StringBuilder text = new StringBuilder();
+            text.Append(startText);
             if (buffer != null)
             {
                 foreach (Byte value in buffer)
                 {
-                    fw4Text.Append(string.Format("{0:X2} ", value));
+                    text.Append(string.Format("{0:X2} ", value));
                 }
             }
 
-            Logger.Info($"{fw4Text}");
+            Logger.Info($"{text}");
         }
 
         public void WriteBufferToLogFileFormatted(string startText, byte[] buffer)
         {
             uint counter = 0;
 
-            StringBuilder fw4Text = new StringBuilder();
-            fw4Text.Append(startText);
+            StringBuilder text = new StringBuilder();
+            text.Append(startText);
 
-            Logger.Info($"{fw4Text}");
-            fw4Text.Clear();
+            Logger.Info($"{text}");
+            text.Clear();
 
             // catenate to one string
             if (buffer != null)
@@ -574,11 +574,11 @@ namespace AlgoStmSTM32C0
                 {
                     counter++;
                     UInt32 value = GetWordFromBuffer(buffer, i);
-                    fw4Text.Append(string.Format("{0:X8} ", value));
+                    text.Append(string.Format("{0:X8} ", value));
                     if (counter == 4)
                     {
-                        Logger.Info($"{fw4Text}");
-                        fw4Text.Clear();
+                        Logger.Info($"{text}");
+                        text.Clear();
                         counter = 0;
                     }
                 }
@@ -586,7 +586,7 @@ namespace AlgoStmSTM32C0
                 // Logs the last partial line, for example a 0x14-byte buffer gives one line of
                 // four words and one of one word.
                 if (counter != 0)
-                    Logger.Info($"{fw4Text}");
+                    Logger.Info($"{text}");
             }
         }
 

@@ -256,7 +256,7 @@ namespace AlgoStmSTM32C0
 
             // With PageCount at 0, no pages are erased, although any option byte reset above still
             // happens.
-            for (UInt32 ii = 0; ii < _params.PageCount; ii++)
+            for (UInt32 page = 0; page < _params.PageCount; page++)
             {
                 //Set PER bit before selecting Page
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_CR, Stm32CRegisterValues.FLASH_CR_PER);
@@ -264,7 +264,7 @@ namespace AlgoStmSTM32C0
                 // FLASH_CR, together with PER and START in one write. For example, page 5 gives 5
                 // << 3 = 0x28 OR-ed with the PER and START bits. PageCount must not exceed the
                 // pages this field can address.
-                _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_CR, Stm32CRegisterValues.FLASH_CR_PER | Stm32CRegisterValues.FLASH_CR_START | ii << 3);
+                _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_CR, Stm32CRegisterValues.FLASH_CR_PER | Stm32CRegisterValues.FLASH_CR_START | page << 3);
 
                 Thread.Sleep(1);
 

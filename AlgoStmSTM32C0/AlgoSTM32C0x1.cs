@@ -387,21 +387,21 @@ namespace AlgoStmSTM32C0
             var returnVal = new Queue<DriverOperation>();
             // In the switches below, 0 means program and 1 means verify. Any other value adds no
             // region step.
-            var ajobProcess = Convert.ToInt32(JobProcessEnum);
+            var jobProcess = Convert.ToInt32(JobProcessEnum);
             // execution only flow
             if (type == ExecutionFlowType.ExecutionOnly)
             {
                 // The ID check always comes first, so no erase or write starts on the wrong chip.
                 returnVal.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));
-                var rbceprocess = Convert.ToInt32(JobBceProcessEnum);
+                var jobBceProcess = Convert.ToInt32(JobBceProcessEnum);
 
                 // Codes 1, 3 and 4 include an erase. The erase is queued before the blank check,
                 // so the check sees the erased state.
-                if (rbceprocess == 4 || rbceprocess == 3 || rbceprocess == 1) // eraseblankcheck or erase or eraseblankcheckprogramverify
+                if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 1) // eraseblankcheck or erase or eraseblankcheckprogramverify
                     returnVal.Enqueue(new DriverOperation(DriverOperationType.EraseDevice, EraseOperation, null));
                 // The blank check only ever covers FlashBank1. The option byte region is never
                 // blank checked here.
-                if (rbceprocess == 4 || rbceprocess == 3 || rbceprocess == 2) // eraseblankcheck or blankcheck or eraseblankcheckprogramverify
+                if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 2) // eraseblankcheck or blankcheck or eraseblankcheckprogramverify
                     returnVal.Enqueue(new DriverOperation(DriverOperationType.BlankCheckRegion, null, new[] { flashBank1Index }));
 
                 //
@@ -412,7 +412,7 @@ namespace AlgoStmSTM32C0
                 {
                     // If enabledRegions is null, no region step is queued, but the erase and blank
                     // check above still run.
-                    switch (ajobProcess)
+                    switch (jobProcess)
                     {
                         case 0: //Program
                             // Power is cycled and the ID is checked again after the erase, so
@@ -439,7 +439,7 @@ namespace AlgoStmSTM32C0
                 {
                     // The option bytes are handled after the flash, so protection settings only
                     // take effect once the flash is already written and verified.
-                    switch (ajobProcess)
+                    switch (jobProcess)
                     {
                         case 0: //Program
                             returnVal.Enqueue(new DriverOperation(DriverOperationType.ProgramRegion, null, new[] { flashRegisterIndex }));

@@ -298,14 +298,14 @@ namespace AlgoSwdDesignStmSTM32C0
                 // bytes, then the loop step moves to the next word, e.g. 0x44332211 fills
                 // buffer[offset..offset+3] with 0x11, 0x22, 0x33, 0x44. The buffer index i is
                 // added straight to the buffer base as the word address.
-                error = _api.MBReadMemory(_mbBufferAddress + i);
-                buffer[offset + i] = (byte)error;
+                var word = _api.MBReadMemory(_mbBufferAddress + i);
+                buffer[offset + i] = (byte)word;
                 i++;
-                buffer[offset + i] = (byte)(error >> 8);
+                buffer[offset + i] = (byte)(word >> 8);
                 i++;
-                buffer[offset + i] = (byte)(error >> 16);
+                buffer[offset + i] = (byte)(word >> 16);
                 i++;
-                buffer[offset + i] = (byte)(error >> 24);
+                buffer[offset + i] = (byte)(word >> 24);
             }
 
             // True when the block read did not report 0.
@@ -383,7 +383,7 @@ namespace AlgoSwdDesignStmSTM32C0
             _api.MBWriteMemory(_mbBufferMaskAddress, MbRegister.MB_MASK);
             _api.MBWriteMemory(length, MbRegister.MB_DATA_LENGTH);
             // write data
-            uint z = 0;
+            uint maskIndex = 0;
             uint j = 0;
             while (j < length)
             {
@@ -399,8 +399,8 @@ namespace AlgoSwdDesignStmSTM32C0
                 _api.MBWriteMemory(temp, _mbBufferAddress + j - 4);
                 // One mask word goes with each data word; mask needs at least length / 4 entries.
                 // Mask words step by four after the mask base, as the data words do.
-                _api.MBWriteMemory(mask[z], _mbBufferMaskAddress + 4 * z);
-                z = z + 1;
+                _api.MBWriteMemory(mask[maskIndex], _mbBufferMaskAddress + 4 * maskIndex);
+                maskIndex = maskIndex + 1;
             }
             _api.MBWriteMemory(MbCommands.SWD_COMMASK_BLK, MbRegister.MB_COMMAND_WORD);
             for (int i = 0; i < 100; i++)
@@ -414,8 +414,8 @@ namespace AlgoSwdDesignStmSTM32C0
                     var expectedWord = _api.MBReadMemory(MbRegister.MB_PARAM_D);
                     var verifyFailedAddress = _api.MBReadMemory(MbRegister.MB_PARAM_E);
                     // PARAM_F holds the mask that applied to the failing word.
-                    var Mask = _api.MBReadMemory(MbRegister.MB_PARAM_F);
-                    result.ResponseString = $"Verify Fail - Expected:0x{expectedWord:X8}, Actual:0x{wordReadFromChip:X8}, Address:0x{verifyFailedAddress:X8}, Mask:0x{Mask:X8}";
+                    var wordMask = _api.MBReadMemory(MbRegister.MB_PARAM_F);
+                    result.ResponseString = $"Verify Fail - Expected:0x{expectedWord:X8}, Actual:0x{wordReadFromChip:X8}, Address:0x{verifyFailedAddress:X8}, Mask:0x{wordMask:X8}";
                     result.Fail = true;
                     break;
                 }
