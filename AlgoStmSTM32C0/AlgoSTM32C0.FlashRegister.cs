@@ -80,8 +80,7 @@ namespace AlgoStmSTM32C0
         }
 
         /// <summary>
-        /// Programs the option bytes from one slice. All the work happens in EndWrite, and
-        /// BeginWrite only reads slice fields.
+        /// Programs the option bytes from one slice. All the work happens in EndWrite.
         /// </summary>
         [Serializable]
         public class AlgoSTM32C0WriteFlashRegister : IConsumeDataV3
@@ -107,9 +106,6 @@ namespace AlgoStmSTM32C0
 
             public void BeginWrite(IMultiSlice slice)
             {
-                var sliceOffset = slice.SliceOffset;
-                var lengToTransfer = SliceSize;
-                var bufferSize = slice.Length;
             }
 
             public void EndWrite(IMultiSlice slice)
@@ -229,9 +225,6 @@ namespace AlgoStmSTM32C0
             public void BeginWrite(IMultiSlice slice)
             {
                 Logger.Info($"   DUT{_params.DutId} - Verify  - Flash Register  - BeginWrite:");
-                var sliceOffset = slice.SliceOffset;
-                var lengToTransfer = SliceSize;
-                var bufferSize = slice.Length;
             }
 
             public void EndWrite(IMultiSlice slice)

@@ -27,18 +27,18 @@ namespace AlgoStmSTM32C0
             switch (_parameters.IoVoltage)
             {
                 case VoltageLevels.LEVEL_1_8:
-                    VccVoltage = (float) 1.8;
-                    VioVoltage = (float) 1.8;
+                    VccVoltage = 1.8f;
+                    VioVoltage = 1.8f;
                     break;
 
                 case VoltageLevels.LEVEL_2_5:
-                    VccVoltage = (float) 2.5;
-                    VioVoltage = (float) 2.5;
+                    VccVoltage = 2.5f;
+                    VioVoltage = 2.5f;
                     break;
             
                 case VoltageLevels.LEVEL_3_3:
-                    VccVoltage = (float) 3.3;
-                    VioVoltage = (float) 3.3;
+                    VccVoltage = 3.3f;
+                    VioVoltage = 3.3f;
                     break;
             }
         }
@@ -50,7 +50,7 @@ namespace AlgoStmSTM32C0
             // Reset and the boot/mode pins are driven low before the debug link and supplies are
             // switched on, so the MCU starts in a known state. The ReadPin result is not used.
             _api.SetPin("EX5", false);               // Set nReset Low @ MB3 Pin 1, JP9 - Pin 1, JP9 - (To MCU, NRST pin)
-            byte[] results = _api.ReadPin("EX8"); // MCU Power Status @ MB3 Pin 9, JP10 - Pin 9, JP10 (From MCU PA0 - WKUP2 output pin)
+            _api.ReadPin("EX8"); // MCU Power Status @ MB3 Pin 9, JP10 - Pin 9, JP10 (From MCU PA0 - WKUP2 output pin)
 
             _api.SetPin("EX9", false);               // MCU Boot0  @ MB3 Pin 10, JP10 - Pin 10, JP10 - (To MCU PA9 input pin)  
             _api.SetPin("EX17", false);              // MCU PA14 Pin - reserved for future use (Input: Default: 1 -> Oscillator; 0-> LSE Bypass)

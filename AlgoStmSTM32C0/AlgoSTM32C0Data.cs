@@ -507,7 +507,7 @@ namespace AlgoStmSTM32C0
             StringBuilder builder = new StringBuilder();
             foreach (Byte single in buffer)
             {
-                builder.Append(string.Format($" {single:X2}"));
+                builder.Append($" {single:X2}");
             }
 
             return builder.ToString();

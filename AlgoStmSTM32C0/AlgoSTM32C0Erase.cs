@@ -89,12 +89,12 @@ namespace AlgoStmSTM32C0
 
                 // The result of this busy poll is ignored. The OPTSTRT write that follows does not
                 // wait on it.
-                _params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000));
+                _params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000);
 
                 //Option Program Start
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_CR, Stm32CRegisterValues.FLASH_CR_OPTSTRT);
 
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - Set Level 1 timeout ... ");
                 }
@@ -147,7 +147,7 @@ namespace AlgoStmSTM32C0
 
                 Thread.Sleep(500);
 
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - Set Level 0 timeout ... ");
                 }
@@ -156,32 +156,32 @@ namespace AlgoStmSTM32C0
                 // before the next write. A timeout on any of them stops the sequence with an error
                 // naming that register.
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_WRP1AR, Stm32CRegisterValues.FLASH_WRP1_BLANK_VAL);
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - FLASH_WRP1AR timeout ... ");
                 }
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_WRP1BR, Stm32CRegisterValues.FLASH_WRP1_BLANK_VAL);
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - FLASH_WRP1BR timeout ... ");
                 }
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_PCROP1ASR, Stm32CRegisterValues.FLASH_PCROP1ASR_BLANK_VAL);
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - FLASH_PCROP1A_START timeout ... ");
                 }
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_PCROP1BSR, Stm32CRegisterValues.FLASH_PCROP1BSR_BLANK_VAL);
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - FLASH_PCROP1BSR_START timeout ... ");
                 }
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_PCROP1BER, Stm32CRegisterValues.FLASH_PCROP1BER_BLANK_VAL);
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - FLASH_PCROP1BER_END timeout ... ");
                 }
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_SECR, Stm32CRegisterValues.FLASH_SECR_BLANK_VAL);
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase - FLASH_SECR timeout ... ");
                 }
@@ -189,7 +189,7 @@ namespace AlgoStmSTM32C0
                 //Option Program Start
                 _params.AlgoSwdDesignSTM32C.SWD_WriteMemSet(Stm32CRegisters.FLASH_CR, Stm32CRegisterValues.FLASH_CR_OPTSTRT);
 
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase Option bytes timeout ... ");
                 }
@@ -270,7 +270,7 @@ namespace AlgoStmSTM32C0
 
                 // A true result means BSY1 stayed set for the whole timeout, which aborts the
                 // erase at the current page.
-                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, (uint)(50 * 1000)))
+                if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR, 0, Stm32CRegisterValues.FLASH_SR_BSY1, 50 * 1000))
                 {
                     throw new ViperException(ErrorCodes.BlankVerifyFail, " Erase main flash error... ");
                 }

@@ -369,7 +369,7 @@ namespace AlgoStmSTM32C0
             var info = new KeyedEntry<int, ValueHolder<string>>(1, uniqueId);
             var result = JsonConvert.SerializeObject(info);
             // add this line if we want to print out the unique ID in the log file
-            Logger.Info(result + "");
+            Logger.Info(result);
             return result;
         }
         
