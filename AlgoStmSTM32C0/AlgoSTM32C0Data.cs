@@ -11,6 +11,8 @@ using AlgoPhy;
 
 using AlgoSwd;
 
+using AlgoSwdDesignStmSTM32C0;
+
 using DataIO.Logger;
 
 using ViperExceptions;
@@ -114,48 +116,48 @@ namespace AlgoStmSTM32C0
             uint value;
 
             // wait till the MB byte-code identifies the magic code
-            value = _api.MBReadMemory(0x10, false); // to give time - just a read around it
+            value = _api.MBReadMemory(AlgoSwdDesignSTM32C0.MbRegister.MB_DATA, false); // to give time - just a read around it
             // Each handshake stage polls at most 10 times with no delay between reads, so the
             // timeout depends only on how long the memory reads take.
             for (int i = 0; i < 10; i++)
             {
-                value = _api.MBReadMemory(0x0, false);
-                if (value == 0x120055AA)
+                value = _api.MBReadMemory(AlgoSwdDesignSTM32C0.MbRegister.MB_STATUS_WORD, false);
+                if (value == AlgoSwdDesignSTM32C0.MbRegister.HS_CODE1)
                 {
                     break;
                 }
             }
 
-            if (value != 0x120055AA)
+            if (value != AlgoSwdDesignSTM32C0.MbRegister.HS_CODE1)
             {
                 throw new ViperException(ErrorCodes.FUNCTION_EXECUTION_ERROR, " MB - ByteCode did not start up. ");
             }
 
             // put message + data to the Mailbox-RAM for hooking loop
-            _api.MBWriteMemory(0xf, 0x4, false);
+            _api.MBWriteMemory(0xf, AlgoSwdDesignSTM32C0.MbRegister.MB_COMMAND_WORD, false);
 
             // continue data download to MB-RAM
             for (int i = 0; i < 10; i++)
             {
-                value = _api.MBReadMemory(0x0, false);
-                if (value == 0x6700AA55)
+                value = _api.MBReadMemory(AlgoSwdDesignSTM32C0.MbRegister.MB_STATUS_WORD, false);
+                if (value == AlgoSwdDesignSTM32C0.MbRegister.HS_CODE2)
                 {
                     break;
                 }
             }
 
-            if (value != 0x6700AA55)
+            if (value != AlgoSwdDesignSTM32C0.MbRegister.HS_CODE2)
             {
                 throw new ViperException(ErrorCodes.FUNCTION_EXECUTION_ERROR, " MB - ByteCode did not react to first initial handshake. ");
             }
 
             // clear mailbox message to let microblaze run further
-            _api.MBWriteMemory(0x0, 0x4, false);
+            _api.MBWriteMemory(0x0, AlgoSwdDesignSTM32C0.MbRegister.MB_COMMAND_WORD, false);
 
             const uint timeout = 10;
             for (int i = 0; i < timeout; i++)
             {
-                value = _api.MBReadMemory(0x0, false);
+                value = _api.MBReadMemory(AlgoSwdDesignSTM32C0.MbRegister.MB_STATUS_WORD, false);
                 if (value == 0xE1000000)
                 {
                     break;
@@ -289,7 +291,7 @@ namespace AlgoStmSTM32C0
             // Returns true when the masked bit does not match 0x00010000, so the block below runs
             // when that bit reads as clear rather than set; the fourth argument is the compare
             // timeout or retry count.
-            if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(0x40022020,
+            if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_OPTR,
                 0x00010000, 0x00010000, 0x1))
             {
                 // Order matters: the 0x5555 write opens the prescaler register for the 0x07 write,
@@ -387,10 +389,10 @@ namespace AlgoStmSTM32C0
                 throw new ViperException(ErrorCodes.CONFIGURE_ERROR, $" Write Error to {regName} - offset: 0x{offset:X8} value: {newValue:X8} ");
             }
 
-            // Waits for bit 16 of FLASH_SR to read as 0, at most for ProgDelay, before the next
+            // Waits for BSY1 in FLASH_SR to read as 0, at most for ProgDelay, before the next
             // word is written.
             if (_params.AlgoSwdDesignSTM32C.SWD_CompareMemSet(Stm32CRegisters.FLASH_SR,
-                    0, 0x00010000,
+                    0, Stm32CRegisterValues.FLASH_SR_BSY1,
                     _params.ProgDelay))
             {
                 throw new ViperException(ErrorCodes.CONFIGURE_ERROR, $" Status Register Error: Write  {regName} - offset: 0x{offset:X8} value: {newValue:X8}");

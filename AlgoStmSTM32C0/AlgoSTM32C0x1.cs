@@ -38,7 +38,7 @@ namespace AlgoStmSTM32C0
             Logger.Info("SWD ID from device {0:X8}", dpid);
             // A missing part, a dead part or a part of another family all give a different ID, so
             // each one counts as an empty socket.
-            if (dpid != 0x0BC11477)
+            if (dpid != STM32C0Parameters.CpuCoreId)
                 result = true;
 
             // Power is always dropped before returning, so the next operation starts from an
@@ -86,8 +86,7 @@ namespace AlgoStmSTM32C0
             // This is the mask handed to the option byte handling. Bits that are clear in it are
             // presumably left out when option bytes are compared or written.
             OptionBytesMask = 0x80FF01FF;
-            // This address is the same as Stm32CRegisters.FLASH_OPTR.
-            OptionBytesPeripheralAddress = 0x40022020;
+            OptionBytesPeripheralAddress = Stm32CRegisters.FLASH_OPTR;
 
             // DriverId is derived from DeviceId, Version, AlgoTypeVersion and AlgoFlavor, so it
             // changes when any of them changes.
@@ -397,11 +396,11 @@ namespace AlgoStmSTM32C0
 
                 // Codes 1, 3 and 4 include an erase. The erase is queued before the blank check,
                 // so the check sees the erased state.
-                if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 1) // eraseblankcheck or erase or eraseblankcheckprogramverify
+                if (jobBceProcess == (int)JobBceProcessEraseBlankCheck.EraseBlankCheck || jobBceProcess == (int)JobBceProcessEraseBlankCheck.checkBlankAfterErase || jobBceProcess == (int)JobBceProcessEraseBlankCheck.erase)
                     returnVal.Enqueue(new DriverOperation(DriverOperationType.EraseDevice, EraseOperation, null));
                 // The blank check only ever covers FlashBank1. The option byte region is never
                 // blank checked here.
-                if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 2) // eraseblankcheck or blankcheck or eraseblankcheckprogramverify
+                if (jobBceProcess == (int)JobBceProcessEraseBlankCheck.EraseBlankCheck || jobBceProcess == (int)JobBceProcessEraseBlankCheck.checkBlankAfterErase || jobBceProcess == (int)JobBceProcessEraseBlankCheck.onlyCheckBlankess)
                     returnVal.Enqueue(new DriverOperation(DriverOperationType.BlankCheckRegion, null, new[] { flashBank1Index }));
 
                 //
