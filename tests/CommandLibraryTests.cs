@@ -8,7 +8,7 @@ namespace AlgoStmSTM32C0.Tests
     /// <summary>
     /// The command library's compare, block and verify calls, on their result and error paths.
     /// </summary>
-    public class LibraryMendTests
+    public class CommandLibraryTests
     {
         private const uint Nvic = 0xE000E000;
         private const uint Drw = SwdCommand.SWD_AP_DRW_RD;
